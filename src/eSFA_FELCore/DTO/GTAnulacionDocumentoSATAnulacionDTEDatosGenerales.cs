@@ -1,4 +1,4 @@
-namespace Cytenor.Movil.Esfa.Modelo.Gardevo.DTO
+namespace eSFA_FELCore.EvroTra.DTO
 {
     using System.Xml.Serialization;
 

@@ -256,4 +256,39 @@ namespace eSFA_FELCore.Jaltatia.DTO
             }
         }
     }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
+    public class DocElectronicoDetallesDocAsociados
+    {
+
+        private string dASerieField;
+
+        private string dAPreimpresoField;
+
+        public string DASerie
+        {
+            get
+            {
+                return this.dASerieField;
+            }
+            set
+            {
+                this.dASerieField = value;
+            }
+        }
+
+        public string DAPreimpreso
+        {
+            get
+            {
+                return this.dAPreimpresoField;
+            }
+            set
+            {
+                this.dAPreimpresoField = value;
+            }
+        }
+    }
 }

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+using eSFA_FELCore.Jaltatia.DTO;
 
 namespace eSFA_FELCore.GF.DTO
 {

@@ -4,7 +4,6 @@ using System.Configuration;
 using eSFA_FELEntidades;
 using eSFA_FELCore.Tipos;
 using System.Web.Services.Protocols;
-using eSFA_FELCore.ElectronicInvoiceServ;
 using System.Data;
 using System.Data.Entity.Migrations;
 using System.Collections.Generic;
@@ -65,6 +64,7 @@ namespace eSFA_FELCore.EvroTra
             PublicarMensaje("Proceso Iniciado...", false);
 
             ProcesarContingencias();
+            ProcesarAnulaciones();
 
             PublicarMensaje("Proceso Finalizado", false);
             PublicarMensaje("*******************************************", false);

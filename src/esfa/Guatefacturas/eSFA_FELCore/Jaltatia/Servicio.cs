@@ -13,8 +13,8 @@ using System.Linq;
 using System.Net;
 using System.Xml;
 using System.Xml.Serialization;
-using Cytenor.Movil.Esfa.Modelo.Jaltatia.DTO.Xml.Resultado.ResultadoAnular;
-using Cytenor.Movil.Esfa.Modelo.Jaltatia.DTO.Xml.Resultado.ResultadoGenerar;
+using Cytenor.Movil.Esfa.Modelo.Cerveceria.DTO.Xml.Resultado.ResultadoAnular;
+using Cytenor.Movil.Esfa.Modelo.Cerveceria.DTO.Xml.Resultado.ResultadoGenerar;
 using System.IO;
 
 namespace eSFA_FELCore.Jaltatia
@@ -173,7 +173,7 @@ namespace eSFA_FELCore.Jaltatia
                         fechaHistorico = System.DateTime.Now.AddMinutes(-diasHistorico);
                     }
 
-                    var facturasContingencias = db.Database.SqlQuery<T_FEL>
+                    var facturasContingencias = db.T_FEL.SqlQuery
                         (
                                     @"SELECT TF.*
                                         FROM T_FEL TF
@@ -291,7 +291,7 @@ namespace eSFA_FELCore.Jaltatia
                         fechaHistorico = System.DateTime.Now.AddMinutes(-diasHistorico);
                     }
 
-                    var notasCreditoContingencia = db.Database.SqlQuery<T_FEL>
+                    var notasCreditoContingencia = db.T_FEL.SqlQuery
                         (
                                     @"SELECT TF.*
                                         FROM T_FEL TF

@@ -14,7 +14,7 @@ using eSFA_FELCore.Tipos.Tipos;
 using eSFA_FELEntidades;
 using Newtonsoft.Json;
 using System.Xml;
-using eSFA_FELCore.GF.DTO;
+using eSFA_FELCore.Jaltatia.DTO;
 
 namespace eSFA_FELCore.GF
 {
