@@ -113,6 +113,7 @@ namespace System.Data.Entity
         {
             var tipo = typeof(T);
             var simple = tipo.IsValueType || tipo == typeof(string);
+            var llaves = Llaves(tipo);
             var filas = new List<T>();
             var nuevas = new List<object>();
             using (var comando = Comando(sql, parametros))
@@ -121,6 +122,7 @@ namespace System.Data.Entity
                 var indices = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 for (var i = lector.FieldCount - 1; i >= 0; i--)
                     indices[lector.GetName(i)] = i;
+                var columnas = simple ? null : Columnas(tipo).Where(c => indices.ContainsKey(c.Name)).ToList();
                 while (lector.Read())
                 {
                     if (simple)
@@ -129,9 +131,9 @@ namespace System.Data.Entity
                         continue;
                     }
                     var entidad = Activator.CreateInstance(tipo);
-                    foreach (var c in Columnas(tipo).Where(c => indices.ContainsKey(c.Name)))
+                    foreach (var c in columnas)
                         c.SetValue(entidad, Convertir(lector.GetValue(indices[c.Name]), c.PropertyType));
-                    var rastreada = rastrear ? Entradas.FirstOrDefault(e => e.Entity.GetType() == tipo && Llaves(tipo).All(k => Equals(k.GetValue(e.Entity), k.GetValue(entidad)))) : null;
+                    var rastreada = rastrear ? Entradas.FirstOrDefault(e => e.Entity.GetType() == tipo && llaves.All(k => Equals(k.GetValue(e.Entity), k.GetValue(entidad)))) : null;
                     if (rastreada != null)
                     {
                         filas.Add((T)rastreada.Entity);
