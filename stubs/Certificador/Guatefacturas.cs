@@ -88,7 +88,8 @@ namespace Certificador
             if (documento == null)
                 return Anulacion($"No existe el documento {serie}-{preimpreso} del emisor {nitEmisor}");
             if (documento.Anulado)
-                return Anulacion($"El documento {serie}-{preimpreso} ya está anulado");
+                return new XElement("RESULTADO", new XElement("ESTADO", "RECHAZADO"),
+                    new XElement("DESCRIPCION", $"El documento {serie}-{preimpreso} ya está anulado")).ToString(SaveOptions.DisableFormatting);
             documento.Anulado = true;
             return new XElement("RESULTADO", new XElement("ESTADO", "ANULADO")).ToString(SaveOptions.DisableFormatting);
         }

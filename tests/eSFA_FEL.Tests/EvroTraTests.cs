@@ -52,7 +52,7 @@ namespace eSFA_FEL.Tests
         }
 
         [Fact]
-        public void Enviar_FacturaYaRegistradaBajoSuRef1SeTomaComoEnviada()
+        public void Enviar_FacturaYaRegistradaBajoSuRef1TomaElUuidDelRegistro()
         {
             Factura(1, 100, ref1: Ref1);
             Ejecutar("EvroTra", null, "enviar");
@@ -60,10 +60,25 @@ namespace eSFA_FEL.Tests
 
             Ejecutar("EvroTra", null, "enviar");
 
-            Assert.Single(Certificador.Documentos);
+            var uuid = Certificador.Documentos.Single().Autorizacion;
+            var partes = uuid.Split('-');
             var fel = Fel("A-1", 101);
-            Assert.Equal(new object[] { "S", "8A3F2B1C", long.Parse("12344ABC", NumberStyles.HexNumber).ToString(), Ref1 },
+            Assert.Equal(new object[] { "S", partes[0], long.Parse(partes[1] + partes[2], NumberStyles.HexNumber).ToString(), uuid },
                 new[] { fel["FEL_ESTADO"], fel["FEL_SERIE"], fel["FEL_PREIMPRESO"], fel["FEL_AUT"] });
+        }
+
+        [Fact]
+        public void Enviar_NombreYDescripcionLleganAlCertificadorComoEstan()
+        {
+            Factura(1, 100);
+            Sql("UPDATE T_INVOICE SET CARD_NAME = 'Perez & Hijos'");
+            Sql("UPDATE T_INVOICE_ROW SET DESCRIPTION = 'Cerveza 1/2' WHERE LINE_NUM = 1");
+
+            Ejecutar("EvroTra", null, "enviar");
+
+            var dte = Certificador.Documentos.Single().Xml;
+            Assert.Equal("Perez & Hijos", (string)dte.Descendants().Single(e => e.Name.LocalName == "Receptor").Attribute("NombreReceptor"));
+            Assert.Equal("Cerveza 1/2", dte.Descendants().First(e => e.Name.LocalName == "Descripcion").Value);
         }
 
         [Fact]

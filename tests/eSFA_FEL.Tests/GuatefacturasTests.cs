@@ -46,9 +46,9 @@ namespace eSFA_FEL.Tests
         }
 
         [Theory]
-        [InlineData("GF", "S")]
-        [InlineData("Jaltatia", "I")]
-        public void Enviar_AnulaLaFacturaCanceladaYLaQueElCertificadorNoConoceQuedaComoDiceSuCodigo(string servicio, string estadoDesconocida)
+        [InlineData("GF")]
+        [InlineData("Jaltatia")]
+        public void Enviar_AnulaLaFacturaCanceladaYLaQueElCertificadorNoConoceQuedaEnIntento(string servicio)
         {
             Factura(1, 100);
             Ejecutar(servicio, null, "enviar");
@@ -62,9 +62,39 @@ namespace eSFA_FEL.Tests
             Assert.Equal("A", Fel("A-1", 100)["FEL_ESTADO"]);
             Assert.IsType<DateTime>(Valor("SELECT CANCEL_DATE FROM T_INVOICE WHERE DOC_NUM = 100"));
             var desconocida = Fel("A-1", 101);
-            Assert.Equal(estadoDesconocida, desconocida["FEL_ESTADO"]);
-            if (estadoDesconocida == "I")
-                Assert.Equal("No existe el documento FEL2-1-99 del emisor 1234567", desconocida["FEL_ERROR"]);
+            Assert.Equal(new object[] { "I", "No existe el documento FEL2-1-99 del emisor 1234567" }, new[] { desconocida["FEL_ESTADO"], desconocida["FEL_ERROR"] });
+        }
+
+        [Theory]
+        [InlineData("GF")]
+        [InlineData("Jaltatia")]
+        public void Enviar_AnulacionRechazadaPorElCertificadorNoSeDaPorAnulada(string servicio)
+        {
+            Factura(1, 100);
+            Ejecutar(servicio, null, "enviar");
+            Certificador.Documentos[0].Anulado = true;
+            Sql("UPDATE T_INVOICE SET CANCELED = 'Y'");
+
+            Ejecutar(servicio, null, "enviar");
+
+            Assert.Equal("I", Fel("A-1", 100)["FEL_ESTADO"]);
+        }
+
+        [Theory]
+        [InlineData("GF")]
+        [InlineData("Jaltatia")]
+        public void Enviar_NotaDeCreditoDeFacturaSinFilaEnT_FELNoDetieneLasDemas(string servicio)
+        {
+            Factura(1, 100);
+            Factura(2, 101);
+            Ejecutar(servicio, null, "enviar");
+            Sql("DELETE FROM T_FEL WHERE DOC_NUM = 100");
+            NotaCredito(50, 7, 100);
+            NotaCredito(51, 8, 101);
+
+            Ejecutar(servicio, ConNotasCredito, "enviar");
+
+            Assert.Equal(new object[] { "C", "S" }, new[] { Fel("NC-1", 7)["FEL_ESTADO"], Fel("NC-1", 8)["FEL_ESTADO"] });
         }
 
         [Theory]

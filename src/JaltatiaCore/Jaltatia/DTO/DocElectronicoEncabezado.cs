@@ -130,7 +130,7 @@ namespace eSFA_FELCore.Jaltatia.DTO
 
         private byte monedaField;
 
-        private byte tasaField;
+        private decimal tasaField;
 
         private string referenciaField;
 
@@ -188,7 +188,7 @@ namespace eSFA_FELCore.Jaltatia.DTO
             }
         }
 
-        public byte Tasa
+        public decimal Tasa
         {
             get
             {

@@ -105,7 +105,7 @@ namespace eSFA_FELCore.GF.DTO
         
         private byte monedaField;
         
-        private byte tasaField;
+        private decimal tasaField;
         
         private string referenciaField;
         
@@ -151,7 +151,7 @@ namespace eSFA_FELCore.GF.DTO
             }
         }
         
-        public byte Tasa {
+        public decimal Tasa {
             get {
                 return this.tasaField;
             }

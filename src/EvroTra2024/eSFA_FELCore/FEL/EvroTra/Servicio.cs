@@ -39,10 +39,13 @@ namespace eSFA_FELCore.EvroTra
             {
                 foreach (DataRow row in data.Rows)
                 {
+                    string route_id = row["ROUTE_ID"].ToString();
+                    string series = row["SERIES"].ToString();
+                    decimal doc_num = Convert.ToDecimal(row["DOC_NUM"].ToString());
                     T_FEL f = e.T_FEL.FirstOrDefault(
-                        x => x.ROUTE_ID == row["ROUTE_ID"].ToString() &&
-                        x.SERIES == row["SERIES"].ToString() &&
-                        x.DOC_NUM == Convert.ToDecimal(row["DOC_NUM"].ToString()));
+                        x => x.ROUTE_ID == route_id &&
+                        x.SERIES == series &&
+                        x.DOC_NUM == doc_num);
                     if (f != null)
                     {
                         f.CARD_NAME = row["CARD_NAME"].ToString();
@@ -500,10 +503,16 @@ namespace eSFA_FELCore.EvroTra
                             Resultado = Tipos.Tipos.ResultadoOperacionTipo.Exito,
                             Dato = responseObject
                         };
+                    if (responseObject.tipo_respuesta != "0")
+                        return new Operacion
+                        {
+                            Resultado = Tipos.Tipos.ResultadoOperacionTipo.Error,
+                            Mensaje = responseObject.listado_errores.Aggregate(string.Empty, (current, error) => current + ("[ERROR]" + error.desc_error) + System.Environment.NewLine)
+                        };
                     return new Operacion
                     {
                         Resultado = Tipos.Tipos.ResultadoOperacionTipo.Parcial,
-                        Mensaje = $"Documento ya existente [{referencia}]"
+                        Mensaje = $"Documento ya existente [{responseObject.listado_documentos[0]}]"
                     };
                 }
             }
@@ -551,6 +560,7 @@ namespace eSFA_FELCore.EvroTra
                 if (res == null)
                 {
                     PublicarMensaje(mensaje, true);
+                    fel.FEL_ERROR = mensaje.Length > 200 ? mensaje.Substring(0, 200) : mensaje;
                     return $"{DateTime.Now:G} - ERROR - DOC: [{factura.SERIES}][{factura.DOC_NUM}] MSG: 'Documento no certificado.{mensaje}'";
                 }
 
@@ -593,13 +603,6 @@ namespace eSFA_FELCore.EvroTra
 
             var validXmlChars = text.Where(XmlConvert.IsXmlChar).ToArray();
             string newtext = new string(validXmlChars);
-
-            newtext = newtext.Replace("&", "&amp;");
-            newtext = newtext.Replace("'", "&apos;");
-            newtext = newtext.Replace("\"", "&quot;");
-            newtext = newtext.Replace("/", "");
-            newtext = newtext.Replace("<", "&lt;");
-            newtext = newtext.Replace(">", "&gt;");
 
             return newtext;
         }

@@ -179,7 +179,7 @@ namespace eSFA_FELCore.Jaltatia
                                         FROM T_FEL TF
                                         INNER JOIN T_INVOICE TI ON TI.SERIES = TF.SERIES
                                             AND TI.DOC_NUM = TF.DOC_NUM
-                                        WHERE TF.FEL_ESTADO = 'C' AND TF.CREATE_DATE >= '" + fechaHistorico.ToString("yyyyMMdd") + "'");
+                                        WHERE TF.FEL_ESTADO = 'C' AND TF.CREATE_DATE >= '" + fechaHistorico.ToString("yyyyMMdd HH:mm:ss") + "'");
                     var total = facturasContingencias.Count();
 
                     PublicarMensaje("*****Procesando Contigencias*****");
@@ -297,7 +297,7 @@ namespace eSFA_FELCore.Jaltatia
                                         FROM T_FEL TF
                                         INNER JOIN t_credit_note TI ON TI.series = TF.SERIES
                                             AND TI.doc_num = TF.DOC_NUM
-                                        WHERE TF.FEL_ESTADO = 'C' AND TF.CREATE_DATE >= '" + fechaHistorico.ToString("yyyyMMdd") + "'");
+                                        WHERE TF.FEL_ESTADO = 'C' AND TF.CREATE_DATE >= '" + fechaHistorico.ToString("yyyyMMdd HH:mm:ss") + "'");
                     var total = notasCreditoContingencia.Count();
 
                     PublicarMensaje("*****Procesando Contigencias*****");
@@ -325,7 +325,7 @@ namespace eSFA_FELCore.Jaltatia
                         }
 
                         var fel = db.T_FEL.FirstOrDefault(x => x.SERIES == notaCredito.base_series && x.DOC_NUM == notaCredito.base_doc_num);
-                        if (fel.FEL_ESTADO != "S")
+                        if (fel == null || fel.FEL_ESTADO != "S")
                         {
                             PublicarMensaje(String.Format("La factura con Serie {0} y número de documento {1} que se relacione con la nota de credito {2} no ha sido procesada aun.", notaCredito.series, notaCredito.doc_num, notaCredito.doc_entry));
                             continue;
@@ -545,7 +545,7 @@ namespace eSFA_FELCore.Jaltatia
                     var serializer = new XmlSerializer(typeof(RESULTADO));
                     var data = (RESULTADO)serializer.Deserialize(stream);
 
-                    if (string.IsNullOrEmpty(data.ESTADO) && data.ESTADO != "ANULADO")
+                    if (string.IsNullOrEmpty(data.ESTADO) || data.ESTADO != "ANULADO")
                     {
                         var posInicio = xml.IndexOf('>');
                         var posFin = xml.LastIndexOf('<');

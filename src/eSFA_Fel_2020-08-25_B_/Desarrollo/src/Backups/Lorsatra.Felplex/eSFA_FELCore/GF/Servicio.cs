@@ -229,6 +229,11 @@ namespace eSFA_FELCore.GF
                             if (esNotaCredito)
                             {
                                 felNotaCredito = db.T_FEL.FirstOrDefault(x => x.SERIES == notaCredito.base_series && x.DOC_NUM == notaCredito.base_doc_num);
+                                if (felNotaCredito == null)
+                                {
+                                    PublicarMensaje(string.Format("No se encontro el documento FEL de la factura con Serie {0} y número de documento {1} que se relacione con la nota de credito {2}", notaCredito.base_series, notaCredito.base_doc_num, notaCredito.doc_entry));
+                                    continue;
+                                }
                             }
 
                             var docElectronico = ConvertirXml(factura, esNotaCredito ? felNotaCredito : fel, esNotaCredito, fel);
@@ -416,7 +421,7 @@ namespace eSFA_FELCore.GF
                         {
                             ReportarItem?.Invoke(new EventParameters(GuardarResultadoAnulacionFel(factura, fel, db, dbd, response.Resultado, string.Empty)), null);
                         }
-                        else if (response.Resultado == ResultadoOperacionTipo.Error)
+                        else
                         {
                             var mensaje = $"[ERROR]: {response.Mensaje}";
 
@@ -536,7 +541,7 @@ namespace eSFA_FELCore.GF
                         //Intentar deserializar
                         var result = (Cytenor.Movil.Esfa.Modelo.Cerveceria.DTO.Xml.Resultado.ResultadoAnular.RESULTADO)serializer.Deserialize(ms);
 
-                        if (string.IsNullOrEmpty(result.ESTADO) && result.ESTADO != "ANULADO")
+                        if (string.IsNullOrEmpty(result.ESTADO) || result.ESTADO != "ANULADO")
                         {
                             //Intentar obtener el InnerText del XML, si falla se retorna el string del response
                             int indexOfStartElement = response.IndexOf('>');
