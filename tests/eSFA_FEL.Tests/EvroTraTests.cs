@@ -16,6 +16,14 @@ namespace eSFA_FEL.Tests
             ConfigurarEvroTra();
         }
 
+        private static void AssertEnviada(decimal docNum, string uuid)
+        {
+            var partes = uuid.Split('-');
+            var fel = Fel("A-1", docNum);
+            Assert.Equal(new object[] { "S", partes[0], long.Parse(partes[1] + partes[2], NumberStyles.HexNumber).ToString(), uuid },
+                new[] { fel["FEL_ESTADO"], fel["FEL_SERIE"], fel["FEL_PREIMPRESO"], fel["FEL_AUT"] });
+        }
+
         [Fact]
         public void Enviar_CertificaLaFacturaConElUuidDelRegistro()
         {
@@ -25,10 +33,7 @@ namespace eSFA_FEL.Tests
 
             var documento = Certificador.Documentos.Single();
             Assert.Equal(Ref1, documento.Id);
-            var partes = documento.Autorizacion.Split('-');
-            var fel = Fel("A-1", 100);
-            Assert.Equal(new object[] { "S", partes[0], long.Parse(partes[1] + partes[2], NumberStyles.HexNumber).ToString(), documento.Autorizacion },
-                new[] { fel["FEL_ESTADO"], fel["FEL_SERIE"], fel["FEL_PREIMPRESO"], fel["FEL_AUT"] });
+            AssertEnviada(100, documento.Autorizacion);
             var items = documento.Xml.Descendants().Where(e => e.Name.LocalName == "Item").ToList();
             Assert.Equal(new[] { "Cerveza|20.00", "Agua|5.00" }, items.Select(i => i.Elements().First(e => e.Name.LocalName == "Descripcion").Value + "|" + i.Elements().First(e => e.Name.LocalName == "Total").Value));
             Assert.Equal("25.00", documento.Xml.Descendants().First(e => e.Name.LocalName == "GranTotal").Value);
@@ -60,11 +65,7 @@ namespace eSFA_FEL.Tests
 
             Ejecutar("EvroTra", null, "enviar");
 
-            var uuid = Certificador.Documentos.Single().Autorizacion;
-            var partes = uuid.Split('-');
-            var fel = Fel("A-1", 101);
-            Assert.Equal(new object[] { "S", partes[0], long.Parse(partes[1] + partes[2], NumberStyles.HexNumber).ToString(), uuid },
-                new[] { fel["FEL_ESTADO"], fel["FEL_SERIE"], fel["FEL_PREIMPRESO"], fel["FEL_AUT"] });
+            AssertEnviada(101, Certificador.Documentos.Single().Autorizacion);
         }
 
         [Fact]

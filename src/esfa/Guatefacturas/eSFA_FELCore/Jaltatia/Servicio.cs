@@ -545,7 +545,7 @@ namespace eSFA_FELCore.Jaltatia
                     var serializer = new XmlSerializer(typeof(RESULTADO));
                     var data = (RESULTADO)serializer.Deserialize(stream);
 
-                    if (string.IsNullOrEmpty(data.ESTADO) || data.ESTADO != "ANULADO")
+                    if (data.ESTADO != "ANULADO")
                     {
                         var posInicio = xml.IndexOf('>');
                         var posFin = xml.LastIndexOf('<');

@@ -541,7 +541,7 @@ namespace eSFA_FELCore.GF
                         //Intentar deserializar
                         var result = (Cytenor.Movil.Esfa.Modelo.Cerveceria.DTO.Xml.Resultado.ResultadoAnular.RESULTADO)serializer.Deserialize(ms);
 
-                        if (string.IsNullOrEmpty(result.ESTADO) || result.ESTADO != "ANULADO")
+                        if (result.ESTADO != "ANULADO")
                         {
                             //Intentar obtener el InnerText del XML, si falla se retorna el string del response
                             int indexOfStartElement = response.IndexOf('>');
