@@ -472,9 +472,9 @@ namespace eSFA_FELCore.EvroTra
 
                 using (var client = new HttpClient())
                 {
-                    var nu = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
+                    var content = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                    var response = client.PostAsync(parametros["FEL_UrlVerificar"], nu);
+                    var response = client.PostAsync(parametros["FEL_UrlVerificar"], content);
                     if (response.Result.StatusCode != HttpStatusCode.OK)
                         return new Operacion
                         {
@@ -491,10 +491,10 @@ namespace eSFA_FELCore.EvroTra
                         };
 
                     VerificaDocumentoResponse responseObject;
-                    XmlSerializer jsonSerializer = new XmlSerializer(typeof(VerificaDocumentoResponse));
+                    XmlSerializer serializer = new XmlSerializer(typeof(VerificaDocumentoResponse));
                     using (StringReader reader = new StringReader(responseStream.Result))
                     {
-                        responseObject = (VerificaDocumentoResponse)jsonSerializer.Deserialize(reader);
+                        responseObject = (VerificaDocumentoResponse)serializer.Deserialize(reader);
                     }
 
                     if (responseObject.tipo_respuesta == "0" && responseObject.listado_documentos == null)
@@ -784,8 +784,8 @@ namespace eSFA_FELCore.EvroTra
                 using (var client = new HttpClient())
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                    var nu = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
-                    var response = client.PostAsync(parametros["FEL_UrlToken"], nu);
+                    var content = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
+                    var response = client.PostAsync(parametros["FEL_UrlToken"], content);
                     var responseStream = response.Result.Content.ReadAsStringAsync();
 
                     if (string.IsNullOrEmpty(responseStream.Result))
@@ -796,10 +796,10 @@ namespace eSFA_FELCore.EvroTra
                         };
 
                     SolicitaTokenResponse responseObject;
-                    XmlSerializer jsonSerializer = new XmlSerializer(typeof(SolicitaTokenResponse));
+                    XmlSerializer serializer = new XmlSerializer(typeof(SolicitaTokenResponse));
                     using (StringReader reader = new StringReader(responseStream.Result))
                     {
-                        responseObject = (SolicitaTokenResponse)jsonSerializer.Deserialize(reader);
+                        responseObject = (SolicitaTokenResponse)serializer.Deserialize(reader);
                     }
 
                     if (responseObject.tipo_respuesta == "0")
@@ -855,9 +855,9 @@ namespace eSFA_FELCore.EvroTra
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                    var nu = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
+                    var content = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                    var response = client.PostAsync(parametros["FEL_UrlFirma"], nu);
+                    var response = client.PostAsync(parametros["FEL_UrlFirma"], content);
                     var responseStream = response.Result.Content.ReadAsStringAsync();
 
                     if (string.IsNullOrEmpty(responseStream.Result))
@@ -868,10 +868,10 @@ namespace eSFA_FELCore.EvroTra
                         };
 
                     FirmaDocumentoResponse responseObject;
-                    XmlSerializer jsonSerializer = new XmlSerializer(typeof(FirmaDocumentoResponse));
+                    XmlSerializer serializer = new XmlSerializer(typeof(FirmaDocumentoResponse));
                     using (StringReader reader = new StringReader(responseStream.Result))
                     {
-                        responseObject = (FirmaDocumentoResponse)jsonSerializer.Deserialize(reader);
+                        responseObject = (FirmaDocumentoResponse)serializer.Deserialize(reader);
                     }
 
                     if (responseObject.tipo_respuesta == "0")
@@ -928,9 +928,9 @@ namespace eSFA_FELCore.EvroTra
                 using (var client = new HttpClient())
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                    var nu = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
+                    var content = new StringContent(xmlObj, System.Text.Encoding.UTF8, "application/xml");
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                    var response = client.PostAsync(parametros["FEL_UrlCertificado"], nu);
+                    var response = client.PostAsync(parametros["FEL_UrlCertificado"], content);
                     var responseStream = response.Result.Content.ReadAsStringAsync();
 
                     if (string.IsNullOrEmpty(responseStream.Result))
@@ -941,10 +941,10 @@ namespace eSFA_FELCore.EvroTra
                         };
 
                     RegistraDocumentoXMLResponse responseObject;
-                    XmlSerializer jsonSerializer = new XmlSerializer(typeof(RegistraDocumentoXMLResponse));
+                    XmlSerializer serializer = new XmlSerializer(typeof(RegistraDocumentoXMLResponse));
                     using (StringReader reader = new StringReader(responseStream.Result))
                     {
-                        responseObject = (RegistraDocumentoXMLResponse)jsonSerializer.Deserialize(reader);
+                        responseObject = (RegistraDocumentoXMLResponse)serializer.Deserialize(reader);
                     }
 
                     if (responseObject.tipo_respuesta == "0")
@@ -978,18 +978,18 @@ namespace eSFA_FELCore.EvroTra
             {
                 using (var client = new HttpClient())
                 {
-                    var requestObjectBytes = Newtonsoft.Json.JsonConvert.SerializeObject(new
+                    var requestJson = Newtonsoft.Json.JsonConvert.SerializeObject(new
                     {
                         nitEmisor,
                         correoCopia,
                         xml
                     });
-                    var nu = new StringContent(requestObjectBytes, System.Text.Encoding.UTF8, "application/json");
-                    nu.Headers.Add("usuario", usuario);
-                    nu.Headers.Add("llave", llave);
-                    nu.Headers.Add("identificador", referencia);
+                    var content = new StringContent(requestJson, System.Text.Encoding.UTF8, "application/json");
+                    content.Headers.Add("usuario", usuario);
+                    content.Headers.Add("llave", llave);
+                    content.Headers.Add("identificador", referencia);
 
-                    var response = client.PostAsync(parametros["FEL_UrlAnulacion"], nu);
+                    var response = client.PostAsync(parametros["FEL_UrlAnulacion"], content);
                     if (response.Result.StatusCode != HttpStatusCode.OK)
                         return new Operacion
                         {

@@ -225,18 +225,18 @@ namespace eSFA_FELCore.GF
                             }
 
                             //Si se establecen las propiedades con una Nota de Credito
-                            var felNotaCredito = (T_FEL)null;
+                            var felFactura = (T_FEL)null;
                             if (esNotaCredito)
                             {
-                                felNotaCredito = db.T_FEL.FirstOrDefault(x => x.SERIES == notaCredito.base_series && x.DOC_NUM == notaCredito.base_doc_num);
-                                if (felNotaCredito == null)
+                                felFactura = db.T_FEL.FirstOrDefault(x => x.SERIES == notaCredito.base_series && x.DOC_NUM == notaCredito.base_doc_num);
+                                if (felFactura == null)
                                 {
                                     PublicarMensaje(string.Format("No se encontro el documento FEL de la factura con Serie {0} y número de documento {1} que se relacione con la nota de credito {2}", notaCredito.base_series, notaCredito.base_doc_num, notaCredito.doc_entry));
                                     continue;
                                 }
                             }
 
-                            var docElectronico = ConvertirXml(factura, esNotaCredito ? felNotaCredito : fel, esNotaCredito, fel);
+                            var docElectronico = ConvertirXml(factura, esNotaCredito ? felFactura : fel, esNotaCredito, fel);
                             var xmlSerializer = new XmlSerializer(typeof(DocElectronico));
                             
                             var ns = new XmlSerializerNamespaces();
@@ -781,7 +781,7 @@ namespace eSFA_FELCore.GF
         /// <param name="fel"></param>
         /// <returns></returns>
 
-        private static DocElectronico ConvertirXml(T_INVOICE doc, T_FEL fel, bool esAnulacion, T_FEL felNotaCredito)
+        private static DocElectronico ConvertirXml(T_INVOICE doc, T_FEL fel, bool esNotaCredito, T_FEL felNotaCredito)
         {
             var docElectronico = new DocElectronico()
             {
@@ -795,7 +795,7 @@ namespace eSFA_FELCore.GF
                 Detalles = new DocElectronicoDetalles()
             };
 
-            if (esAnulacion)
+            if (esNotaCredito)
                 docElectronico.Detalles.DocAsociados = new DocElectronicoDetallesDocAsociados()
                 {
                     DASerie = fel.FEL_SERIE,
@@ -812,7 +812,7 @@ namespace eSFA_FELCore.GF
             docElectronico.Encabezado.InfoDoc.Tasa = 1;
             docElectronico.Encabezado.InfoDoc.Referencia = fel.FEL_REF;
 
-            if(esAnulacion)
+            if(esNotaCredito)
             {
                 docElectronico.Encabezado.InfoDoc.Referencia = felNotaCredito.FEL_REF;
             }
@@ -873,7 +873,7 @@ namespace eSFA_FELCore.GF
         /// Guarda el resultado de la operación de parte de Guatefacturas
         /// </summary>
         /// <returns></returns>
-        private string GuardarResultadoFel(T_INVOICE factura, T_FEL fel, eSFAEntities db, eSFADocsEntities dbd, Operacion op, bool esAnulacion)
+        private string GuardarResultadoFel(T_INVOICE factura, T_FEL fel, eSFAEntities db, eSFADocsEntities dbd, Operacion op, bool esNotaCredito)
         {
             switch (op.Resultado)
             {
@@ -888,19 +888,19 @@ namespace eSFA_FELCore.GF
                         fel.CARD_NAME = result.Nombre;
                         fel.ADDRESS = result.Direccion;
                         fel.ADENDA1 = op.Mensaje;
-                        return $"{DateTime.Now:G} - EXITO - DOC{(esAnulacion ? "(Anulación)" : "")}: [{factura.SERIES}][{factura.DOC_NUM}] FEL: [{result.Serie}][{result.NumeroAutorizacion}][{result.Referencia}]";
+                        return $"{DateTime.Now:G} - EXITO - DOC{(esNotaCredito ? "(Anulación)" : "")}: [{factura.SERIES}][{factura.DOC_NUM}] FEL: [{result.Serie}][{result.NumeroAutorizacion}][{result.Referencia}]";
                     }
                 case ResultadoOperacionTipo.Error:
                     {
                         fel.FEL_ERROR = op.Mensaje;
                         fel.FEL_ESTADO = eSFA_FELCore.Tipos.Tipos.Enums.GetStringValue(FelTipos.Contingencia);
-                        return $"{DateTime.Now:G} - ERROR - DOC{(esAnulacion ? "(Anulación)" : "")}: [{factura.SERIES}][{factura.DOC_NUM}] MSG: {op.Mensaje}";
+                        return $"{DateTime.Now:G} - ERROR - DOC{(esNotaCredito ? "(Anulación)" : "")}: [{factura.SERIES}][{factura.DOC_NUM}] MSG: {op.Mensaje}";
                     }
             }
 
             fel.FEL_ERROR = op.Mensaje;
             fel.FEL_ESTADO = eSFA_FELCore.Tipos.Tipos.Enums.GetStringValue(FelTipos.Error);
-            return $"{DateTime.Now:G} - ERROR - DOC{(esAnulacion ? "(Anulación)" : "")}: [{factura.SERIES}][{factura.DOC_NUM}] MSG: {op.Mensaje}";
+            return $"{DateTime.Now:G} - ERROR - DOC{(esNotaCredito ? "(Anulación)" : "")}: [{factura.SERIES}][{factura.DOC_NUM}] MSG: {op.Mensaje}";
         }
 
         /// <summary>

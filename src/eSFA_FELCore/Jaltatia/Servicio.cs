@@ -66,7 +66,7 @@ namespace eSFA_FELCore.Jaltatia
                 {
                     decimal doc_num = Convert.ToDecimal(item["DOC_NUM"].ToString());
                     string route_id = item["ROUTE_ID"].ToString();
-                    string db_ = item["SERIES"].ToString();
+                    string series = item["SERIES"].ToString();
                     //Actualizando T_FEL
                     db.Database.ExecuteSqlCommand(@"UPDATE T_FEL
                                                      SET CARD_NAME = {0}
@@ -83,7 +83,7 @@ namespace eSFA_FELCore.Jaltatia
                                                      item["FEL_ESTADO"].ToString(),
                                                      item["FEL_ERROR"].ToString(),
                                                      doc_num,
-                                                     db_,
+                                                     series,
                                                      route_id);
                 }
                 db.SaveChanges();
@@ -695,10 +695,10 @@ namespace eSFA_FELCore.Jaltatia
             }
         }
 
-        private static DocElectronico ConvertirXml(T_INVOICE doc, T_FEL fel, bool esAnulacion, T_FEL felNotaCredito, eSFAEntities db, string usuarioSap)
+        private static DocElectronico ConvertirXml(T_INVOICE doc, T_FEL fel, bool esNotaCredito, T_FEL felNotaCredito, eSFAEntities db, string usuarioSap)
         {
-            int rbtrSale = 2;
-            DocElectronico Json = new DocElectronico()
+            int ventaCredito = 2;
+            DocElectronico docElectronico = new DocElectronico()
             {
                 Encabezado = new DocElectronicoEncabezado()
                 {
@@ -710,45 +710,45 @@ namespace eSFA_FELCore.Jaltatia
                 Detalles = new DocElectronicoDetalles()
             };
 
-            if (esAnulacion)
-                Json.Detalles.DocAsociados = new DocElectronicoDetallesDocAsociados() { DASerie = fel.FEL_SERIE, DAPreimpreso = fel.FEL_PREIMPRESO };
+            if (esNotaCredito)
+                docElectronico.Detalles.DocAsociados = new DocElectronicoDetallesDocAsociados() { DASerie = fel.FEL_SERIE, DAPreimpreso = fel.FEL_PREIMPRESO };
 
             //información de receptor
-            Json.Encabezado.Receptor.NITReceptor = doc.NIT.Replace("-", string.Empty);
-            Json.Encabezado.Receptor.Nombre = doc.CARD_NAME.ToUpper() == "CF" ? "Consumidor Final" : doc.CARD_NAME;
-            Json.Encabezado.Receptor.Direccion = doc.ADDRESS;
+            docElectronico.Encabezado.Receptor.NITReceptor = doc.NIT.Replace("-", string.Empty);
+            docElectronico.Encabezado.Receptor.Nombre = doc.CARD_NAME.ToUpper() == "CF" ? "Consumidor Final" : doc.CARD_NAME;
+            docElectronico.Encabezado.Receptor.Direccion = doc.ADDRESS;
             //información documento
-            Json.Encabezado.InfoDoc.TipoVenta = "B";//BIEN
-            Json.Encabezado.InfoDoc.DestinoVenta = 1;//Nacional
-            Json.Encabezado.InfoDoc.Fecha = doc.DOC_DATE.Value.ToString("dd/MM/yyyy");
-            Json.Encabezado.InfoDoc.Moneda = 1;
-            Json.Encabezado.InfoDoc.Tasa = 1;
+            docElectronico.Encabezado.InfoDoc.TipoVenta = "B";//BIEN
+            docElectronico.Encabezado.InfoDoc.DestinoVenta = 1;//Nacional
+            docElectronico.Encabezado.InfoDoc.Fecha = doc.DOC_DATE.Value.ToString("dd/MM/yyyy");
+            docElectronico.Encabezado.InfoDoc.Moneda = 1;
+            docElectronico.Encabezado.InfoDoc.Tasa = 1;
 
-            Json.Encabezado.InfoDoc.Referencia = fel.FEL_REF;
-            if (esAnulacion)
+            docElectronico.Encabezado.InfoDoc.Referencia = fel.FEL_REF;
+            if (esNotaCredito)
             {
-                Json.Encabezado.InfoDoc.Referencia = felNotaCredito.FEL_REF;
+                docElectronico.Encabezado.InfoDoc.Referencia = felNotaCredito.FEL_REF;
             }
             //Aqui obtenemos la serie que hara referencia a la tienda
-            Json.Encabezado.InfoDoc.SerieAdmin = (doc.SERIES).ToString().Split('-')[0];
-            Json.Encabezado.InfoDoc.NumeroAdmin = doc.DOC_NUM.Value.ToString("####");
+            docElectronico.Encabezado.InfoDoc.SerieAdmin = (doc.SERIES).ToString().Split('-')[0];
+            docElectronico.Encabezado.InfoDoc.NumeroAdmin = doc.DOC_NUM.Value.ToString("####");
             //Sumatoria de los totales
-            Json.Encabezado.Totales.Descuento = doc.T_INVOICE_ROW.Where(l => l.FAMILY_ID != "PROMOCIONAL").Sum(x => Math.Round((decimal)x.DISC_PRCNT * (decimal)x.OPEN_SUM, 2));
-            Json.Encabezado.Totales.Exento = 0M;
-            Json.Encabezado.Totales.Otros = 0M;
-            Json.Encabezado.Totales.Isr = 0M;
+            docElectronico.Encabezado.Totales.Descuento = doc.T_INVOICE_ROW.Where(l => l.FAMILY_ID != "PROMOCIONAL").Sum(x => Math.Round((decimal)x.DISC_PRCNT * (decimal)x.OPEN_SUM, 2));
+            docElectronico.Encabezado.Totales.Exento = 0M;
+            docElectronico.Encabezado.Totales.Otros = 0M;
+            docElectronico.Encabezado.Totales.Isr = 0M;
             var correo = db.Database.SqlQuery<string>(@"SELECT e_mail
                                                                 FROM t_customer
                                                                 WHERE CUSTOMER_ID = {0}", doc.CARD_CODE).FirstOrDefault();
             var vendedor = db.Database.SqlQuery<string>(@"SELECT vendedor_id
                                                                     FROM T_USER
                                                                     WHERE USER_ID = {0}", doc.SLP_CODE).FirstOrDefault();
-            Json.Encabezado.DatosAdicionales.Enviar = "S";
-            Json.Encabezado.DatosAdicionales.Email = string.IsNullOrEmpty(correo) ? "N/A" : correo;
-            Json.Encabezado.DatosAdicionales.Adicional01 = doc.CARD_CODE;
-            Json.Encabezado.DatosAdicionales.Adicional02 = vendedor;
-            Json.Encabezado.DatosAdicionales.Adicional03 = (doc.OBJECT_TYPE == rbtrSale) ? "Credito" : "Contado";
-            Json.Encabezado.DatosAdicionales.Adicional04 = usuarioSap;
+            docElectronico.Encabezado.DatosAdicionales.Enviar = "S";
+            docElectronico.Encabezado.DatosAdicionales.Email = string.IsNullOrEmpty(correo) ? "N/A" : correo;
+            docElectronico.Encabezado.DatosAdicionales.Adicional01 = doc.CARD_CODE;
+            docElectronico.Encabezado.DatosAdicionales.Adicional02 = vendedor;
+            docElectronico.Encabezado.DatosAdicionales.Adicional03 = (doc.OBJECT_TYPE == ventaCredito) ? "Credito" : "Contado";
+            docElectronico.Encabezado.DatosAdicionales.Adicional04 = usuarioSap;
             var PRODUCTO = new List<DocElectronicoDetallesProductos>();
             bool UseLineQuantity = true;
             if (ConfigurationManager.AppSettings.AllKeys.Contains("UseLineQuantity") && ConfigurationManager.AppSettings["UseLineQuantity"] == "N")
@@ -779,15 +779,15 @@ namespace eSFA_FELCore.Jaltatia
 
                 PRODUCTO.Add(PROD);
             }
-            Json.Encabezado.Totales.Bruto = PRODUCTO.Sum(x => x.ImpBruto);
-            Json.Encabezado.Totales.Neto = PRODUCTO.Sum(x => x.ImpNeto);
-            Json.Encabezado.Totales.Iva = PRODUCTO.Sum(x => x.ImpIva);
-            Json.Encabezado.Totales.Total = PRODUCTO.Sum(x => x.ImpTotal);
-            Json.Detalles.Productos = PRODUCTO.ToArray();
-            return Json;
+            docElectronico.Encabezado.Totales.Bruto = PRODUCTO.Sum(x => x.ImpBruto);
+            docElectronico.Encabezado.Totales.Neto = PRODUCTO.Sum(x => x.ImpNeto);
+            docElectronico.Encabezado.Totales.Iva = PRODUCTO.Sum(x => x.ImpIva);
+            docElectronico.Encabezado.Totales.Total = PRODUCTO.Sum(x => x.ImpTotal);
+            docElectronico.Detalles.Productos = PRODUCTO.ToArray();
+            return docElectronico;
         }
 
-        private string GuardarResultadoFel(T_INVOICE factura, T_FEL fel, eSFAEntities db, eSFADocsEntities dbd, Operacion op, bool esAnulacion)
+        private string GuardarResultadoFel(T_INVOICE factura, T_FEL fel, eSFAEntities db, eSFADocsEntities dbd, Operacion op, bool esNotaCredito)
         {
             switch (op.Resultado)
             {
@@ -801,19 +801,19 @@ namespace eSFA_FELCore.Jaltatia
                         fel.CARD_NAME = dato.Nombre;
                         fel.ADDRESS = dato.Direccion;
                         fel.ADENDA1 = op.Mensaje;
-                        return string.Format("{0:G} - EXITO - DOC{1}: [{2}][{3}] FEL: [{4}][{5}][{6}]", DateTime.Now, esAnulacion ? "(Anulación)" : "", factura.SERIES, factura.DOC_NUM, dato.Serie, dato.NumeroAutorizacion, dato.Referencia);
+                        return string.Format("{0:G} - EXITO - DOC{1}: [{2}][{3}] FEL: [{4}][{5}][{6}]", DateTime.Now, esNotaCredito ? "(Anulación)" : "", factura.SERIES, factura.DOC_NUM, dato.Serie, dato.NumeroAutorizacion, dato.Referencia);
                     }
                 case ResultadoOperacionTipo.Error:
                     {
                         fel.FEL_ERROR = op.Mensaje;
                         fel.FEL_ESTADO = Enums.GetStringValue(FelTipos.Contingencia);
-                        return string.Format("{0:G} - ERROR - DOC{1}: [{2}][{3}] MSG: {4}", DateTime.Now, esAnulacion ? "(Anulación)" : "", factura.SERIES, factura.DOC_NUM, op.Mensaje);
+                        return string.Format("{0:G} - ERROR - DOC{1}: [{2}][{3}] MSG: {4}", DateTime.Now, esNotaCredito ? "(Anulación)" : "", factura.SERIES, factura.DOC_NUM, op.Mensaje);
                     }
                 default:
                     {
                         fel.FEL_ERROR = op.Mensaje;
                         fel.FEL_ESTADO = Enums.GetStringValue(FelTipos.Error);
-                        return string.Format("{0:G} - ERROR - DOC{1}: [{2}][{3}] MSG: {4}", DateTime.Now, esAnulacion ? "(Anulación)" : "", factura.SERIES, factura.DOC_NUM, op.Mensaje);
+                        return string.Format("{0:G} - ERROR - DOC{1}: [{2}][{3}] MSG: {4}", DateTime.Now, esNotaCredito ? "(Anulación)" : "", factura.SERIES, factura.DOC_NUM, op.Mensaje);
                     }
             }
         }
