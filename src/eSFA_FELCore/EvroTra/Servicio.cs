@@ -266,8 +266,6 @@ namespace eSFA_FELCore.EvroTra
                 {
                     using (eSFADocsEntities dbd = new eSFADocsEntities())
                     {
-                        var instance = this;
-
                         int dias = Convert.ToInt32(ConfigurationManager.AppSettings["DiasHistorico"]);
                         var fechaBusqueda = DateTime.Today.AddDays(-dias);
                         if (ConfigurationManager.AppSettings.AllKeys.Contains("MedidaTiempo") &&
@@ -336,7 +334,7 @@ namespace eSFA_FELCore.EvroTra
 
                                 var user = parametros["FEL_Usuario"];
                                 var apikey = parametros["FEL_ApiKey"];
-                                var responseToken = Task.Factory.StartNew(() => instance.GenerarToken(user, apikey, parametros)).Result;
+                                var responseToken = Task.Factory.StartNew(() => GenerarToken(user, apikey, parametros)).Result;
                                 #region "Generar Token"
                                 switch (responseToken.Resultado)
                                 {
@@ -354,7 +352,7 @@ namespace eSFA_FELCore.EvroTra
                                 #endregion
 
                                 var token = responseToken.ObtenerDato<SolicitaTokenResponse>().token;
-                                var responseValidaDoc = Task.Factory.StartNew(() => instance.VerificarDocumento(factura.REF1, token, parametros)).Result;
+                                var responseValidaDoc = Task.Factory.StartNew(() => VerificarDocumento(factura.REF1, token, parametros)).Result;
                                 #region "Verificar Documento"
                                 switch (responseValidaDoc.Resultado)
                                 {
@@ -372,7 +370,7 @@ namespace eSFA_FELCore.EvroTra
                                 }
                                 #endregion
 
-                                var responseFirmaDocumento = Task.Factory.StartNew(() => instance.FirmarDocumento(xmlObj, factura.REF1, token, parametros)).Result;
+                                var responseFirmaDocumento = Task.Factory.StartNew(() => FirmarDocumento(xmlObj, factura.REF1, token, parametros)).Result;
                                 #region "FirmaDocumento"
                                 switch (responseFirmaDocumento.Resultado)
                                 {
@@ -391,7 +389,7 @@ namespace eSFA_FELCore.EvroTra
                                 #endregion
 
                                 var xmlfirmado = responseFirmaDocumento.ObtenerDato<FirmaDocumentoResponse>().xml_dte;
-                                var responseCertifica = Task.Factory.StartNew(() => instance.GenerarDocumento(xmlfirmado, factura.REF1, token, parametros)).Result;
+                                var responseCertifica = Task.Factory.StartNew(() => GenerarDocumento(xmlfirmado, factura.REF1, token, parametros)).Result;
                                 #region "Certifica Documento"
                                 switch (responseCertifica.Resultado)
                                 {
@@ -602,9 +600,7 @@ namespace eSFA_FELCore.EvroTra
                 return text;
 
             var validXmlChars = text.Where(XmlConvert.IsXmlChar).ToArray();
-            string newtext = new string(validXmlChars);
-
-            return newtext;
+            return new string(validXmlChars);
         }
         private GTDocumento ConvertirXml(T_INVOICE doc, T_FEL fel, Dictionary<string, string> parametros)
         {

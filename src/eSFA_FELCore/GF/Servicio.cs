@@ -225,7 +225,7 @@ namespace eSFA_FELCore.GF
                             }
 
                             //Si se establecen las propiedades con una Nota de Credito
-                            var felFactura = (T_FEL)null;
+                            T_FEL felFactura = null;
                             if (esNotaCredito)
                             {
                                 felFactura = db.T_FEL.FirstOrDefault(x => x.SERIES == notaCredito.base_series && x.DOC_NUM == notaCredito.base_doc_num);
@@ -377,9 +377,6 @@ namespace eSFA_FELCore.GF
                                                                         WHERE TF.FEL_ESTADO in ('S','I')
                                                                             AND TI.CANCELED = 'Y' AND TI.CREATE_DATE >= '{fechaBusqueda:yyyyMMdd HH:mm:ss}'").ToList();
 
-                    var entries = fels.Select(x => x.DOC_ENTRY);
-
-                    var fels2 = db.T_FEL.Where(x => entries.Contains(x.DOC_ENTRY)).ToList();
                     int total_documentos = fels.Count();
 
                     PublicarMensaje("*****Procesando Anulaciones*****");
@@ -423,8 +420,6 @@ namespace eSFA_FELCore.GF
                         }
                         else
                         {
-                            var mensaje = $"[ERROR]: {response.Mensaje}";
-
                             ReportarItem?.Invoke(new EventParameters(GuardarResultadoAnulacionFel(factura, fel, db, dbd, response.Resultado, response.Mensaje)), null);
                         }
 
@@ -817,7 +812,7 @@ namespace eSFA_FELCore.GF
                 docElectronico.Encabezado.InfoDoc.Referencia = felNotaCredito.FEL_REF;
             }
 
-            docElectronico.Encabezado.InfoDoc.SerieAdmin = doc.SERIES.ToString().Split('-')[0];
+            docElectronico.Encabezado.InfoDoc.SerieAdmin = doc.SERIES.Split('-')[0];
             docElectronico.Encabezado.InfoDoc.NumeroAdmin = doc.DOC_NUM.Value.ToString("####");
             docElectronico.Encabezado.Totales.Descuento = doc.T_INVOICE_ROW
                 .Where(l => l.FAMILY_ID != "PROMOCIONAL")
@@ -837,13 +832,12 @@ namespace eSFA_FELCore.GF
 
             foreach (var row in doc.T_INVOICE_ROW.Where(l => l.FAMILY_ID != "PROMOCIONAL").ToList())
             {
-                var imptTotal = (decimal)row.LINE_TOTAL;
                 var detalle = new DocElectronicoDetallesProductos
                 {
                     Producto = row.ITEM_CODE,
                     Descripcion = row.DESCRIPTION,
                     Medida = "1",
-                    Cantidad = useQuantity == true ? (decimal)row.QUANTITY : (decimal)row.SELLING_QTY,
+                    Cantidad = useQuantity ? (decimal)row.QUANTITY : (decimal)row.SELLING_QTY,
                     Precio = Math.Round((decimal)row.PRICE, 6),
                     PorcDesc = Math.Round((decimal)row.DISC_PRCNT * 100, 4),
                     ImpBruto = Math.Round((decimal)row.OPEN_SUM, 2),
@@ -853,7 +847,7 @@ namespace eSFA_FELCore.GF
                     ImpNeto = Math.Round((decimal)row.VAT_SUM_FRGN, 2),
                     ImpIsr = decimal.Zero,
                     ImpIva = Math.Round((decimal)row.VAT_SUM, 2),
-                    ImpTotal = Math.Round(imptTotal, 2),
+                    ImpTotal = Math.Round((decimal)row.LINE_TOTAL, 2),
                     TipoVentaDet = "B"
                 };
 

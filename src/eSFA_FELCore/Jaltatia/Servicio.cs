@@ -209,7 +209,7 @@ namespace eSFA_FELCore.Jaltatia
 
                         decimal establecimiento = Convert.ToDecimal(parametros["GF_Establecimiento"]);
                         var usuarioSap = parametros["GF_UsuarioSap"];
-                        if (establecimientoXSerie == true)
+                        if (establecimientoXSerie)
                         {
                             string remark = db.Database.SqlQuery<string>(@"SELECT REMARK
                                                                                   FROM T_SERIE ts
@@ -343,7 +343,7 @@ namespace eSFA_FELCore.Jaltatia
 
                         decimal establecimiento = Convert.ToDecimal(parametros["GF_Establecimiento"]);
                         var usuarioSap = parametros["GF_UsuarioSap"];
-                        if (establecimientoXSerie == true)
+                        if (establecimientoXSerie)
                         {
                             string remark = db.Database.SqlQuery<string>(@"SELECT REMARK
                                                                                   FROM T_SERIE ts
@@ -730,7 +730,7 @@ namespace eSFA_FELCore.Jaltatia
                 docElectronico.Encabezado.InfoDoc.Referencia = felNotaCredito.FEL_REF;
             }
             //Aqui obtenemos la serie que hara referencia a la tienda
-            docElectronico.Encabezado.InfoDoc.SerieAdmin = (doc.SERIES).ToString().Split('-')[0];
+            docElectronico.Encabezado.InfoDoc.SerieAdmin = doc.SERIES.Split('-')[0];
             docElectronico.Encabezado.InfoDoc.NumeroAdmin = doc.DOC_NUM.Value.ToString("####");
             //Sumatoria de los totales
             docElectronico.Encabezado.Totales.Descuento = doc.T_INVOICE_ROW.Where(l => l.FAMILY_ID != "PROMOCIONAL").Sum(x => Math.Round((decimal)x.DISC_PRCNT * (decimal)x.OPEN_SUM, 2));
@@ -757,7 +757,6 @@ namespace eSFA_FELCore.Jaltatia
             }
             foreach (T_INVOICE_ROW factd in doc.T_INVOICE_ROW.Where(x => x.PROMOTIONAL != "D"))
             {
-                decimal TOTAL = factd.LINE_TOTAL.Value;
                 var PROD = new DocElectronicoDetallesProductos()
                 {
                     Producto = factd.ITEM_CODE,
@@ -773,7 +772,7 @@ namespace eSFA_FELCore.Jaltatia
                     ImpNeto = Math.Round(factd.VAT_SUM_FRGN.Value, 2),
                     ImpIsr = 0M,
                     ImpIva = Math.Round(factd.VAT_SUM.Value, 2),
-                    ImpTotal = Math.Round(TOTAL, 2),
+                    ImpTotal = Math.Round(factd.LINE_TOTAL.Value, 2),
                     TipoVentaDet = "B"
                 };
 

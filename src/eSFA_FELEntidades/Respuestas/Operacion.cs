@@ -6,7 +6,7 @@ namespace eSFA_FELCore.Entidades
         private object _dato;
         public Tipos.Tipos.ResultadoOperacionTipo Resultado { get; set; }
         public string Mensaje { get; set; }
-        public object Dato { set { _dato = new object(); _dato = value; } }
+        public object Dato { set { _dato = value; } }
 
         public T ObtenerDato<T>()
         {
