@@ -37,7 +37,7 @@ namespace Certificador
 
         private static string Generacion(string error) => new XElement("Resultado", error).ToString(SaveOptions.DisableFormatting);
 
-        private static string Anulacion(string error) => new XElement("RESULTADO", error).ToString(SaveOptions.DisableFormatting);
+        private static string Anulacion(params object[] contenido) => new XElement("RESULTADO", contenido).ToString(SaveOptions.DisableFormatting);
 
         /// <summary>
         /// Revisa el DocElectronico (receptor, productos, totales que suman; una nota de crédito, su documento asociado),
@@ -88,10 +88,10 @@ namespace Certificador
             if (documento == null)
                 return Anulacion($"No existe el documento {serie}-{preimpreso} del emisor {nitEmisor}");
             if (documento.Anulado)
-                return new XElement("RESULTADO", new XElement("ESTADO", "RECHAZADO"),
-                    new XElement("DESCRIPCION", $"El documento {serie}-{preimpreso} ya está anulado")).ToString(SaveOptions.DisableFormatting);
+                return Anulacion(new XElement("ESTADO", "RECHAZADO"),
+                    new XElement("DESCRIPCION", $"El documento {serie}-{preimpreso} ya está anulado"));
             documento.Anulado = true;
-            return new XElement("RESULTADO", new XElement("ESTADO", "ANULADO")).ToString(SaveOptions.DisableFormatting);
+            return Anulacion(new XElement("ESTADO", "ANULADO"));
         }
 
         /// <summary>
